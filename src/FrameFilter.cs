@@ -360,6 +360,9 @@ namespace FenveZa.Lib
                 C[i].X *= a;
                 C[i].Y *= a;
                 C[i].Z *= a;
+                Cv[i] = MR.Rotate(C[i]);
+                Cv[i].X += 260;
+                Cv[i].Y += 260;
                 v = (int)(a * Z);
                 if (v < 0) v = 0;
                 if (v > 255) v = 255;

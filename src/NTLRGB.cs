@@ -1,0 +1,9 @@
+namespace FenveZa.Lib
+{
+    public struct NTLRGB
+    {
+        public double R;
+        public double G;
+        public double B;
+    }
+}
