@@ -495,9 +495,9 @@ namespace FenveZa.Lib
             long n;
             double Sx2, Sx, Sxy, Sy, Bx, By, Gx, Gy, d, a, smax, smin, v;
             Sx2 = Sx = Sxy = Sy = n = 0;
-            for (y = y1; y <= y2; y++)
+            for (y = y1; y < y2; y++)
             {
-                for (x = x1; x <= x2; x++)
+                for (x = x1; x < x2; x++)
                 {
                     i = x + y * Nx;
                     v = DataA[i];
@@ -528,9 +528,9 @@ namespace FenveZa.Lib
             }
             smax = -1000;
             smin = 1000;
-            for (y = y1; y <= y2; y++)
+            for (y = y1; y < y2; y++)
             {
-                for (x = x1; x <= x2; x++)
+                for (x = x1; x < x2; x++)
             {
                     i = x + y * Nx;
                     Sy = Delt[i];
@@ -557,9 +557,9 @@ namespace FenveZa.Lib
             long n;
             double Sx2, Sx, Sxy, Sy, Bx, By, Gx, Gy, d, a, smax, smin, v, X1, Y1;
             Sx2 = Sx = Sxy = Sy = n = 0;
-            for (y = y1; y <= y2; y++)
+            for (y = y1; y < y2; y++)
             {
-                for (x = x1; x <= x2; x++)
+                for (x = x1; x < x2; x++)
                 {
                     i = x + y * Nx;
                     v = DataA[i];
@@ -601,9 +601,9 @@ namespace FenveZa.Lib
             {
                 smax = -1000;
                 smin = 1000;
-                for (y = y1; y <= y2; y++)
+                for (y = y1; y < y2; y++)
                 {
-                    for (x = x1; x <= x2; x++)
+                    for (x = x1; x < x2; x++)
                     {
                         i = x + y * Nx;
                         Sy = Delt[i];

@@ -89,7 +89,7 @@ namespace FenveZa.Lib
                     Reflect.X = Factor * V.X - L.X;
                     Reflect.Y = Factor * V.Y - L.Y;
                     Reflect.Z = Factor * V.Z - L.Z;
-                    Factor = -(Reflect.X * E.X + Reflect.Y * E.Y + Reflect.Z * E.Z);
+                    Factor = Reflect.X * E.X + Reflect.Y * E.Y + Reflect.Z * E.Z;
                     if (Factor < 0) Factor = 0;
                     Factor = Lighting.K3 * (float)Math.Pow(Factor, p);
                     Is.R = Factor * Ks.R;

@@ -154,8 +154,9 @@ namespace FenveZa.Lib.Tests
             var view = new PictureBox();
             ff.DisplayNormalVector(view);
             Color a = ff.Scale.LUT[255 - (int)ff.Y[12]];
-            // Normal (0, 0, 1), light (1, -1, 1)/√3: diffuse K2/√3; the reflection leaves the camera, no specular.
-            Func<byte, int> shade = c => (byte)(Math.Min(1, Lighting.K1 * c + Lighting.K2 / Math.Sqrt(3)) * 255);
+            // Normal (0, 0, 1), light (1, -1, 1)/√3: diffuse K2/√3; reflection (-1, 1, 1)/√3 gives the camera a highlight.
+            double specular = Lighting.K3 * (float)Math.Pow(1 / Math.Sqrt(3), 5) * 0.5;
+            Func<byte, int> shade = c => (byte)(Math.Min(1, Lighting.K1 * c + Lighting.K2 / Math.Sqrt(3) + specular) * 255);
             Assert.Equal(shade(a.R) + "," + shade(a.G) + "," + shade(a.B), Rgb(view.Image, 2, 2));
         }
 
@@ -231,7 +232,7 @@ namespace FenveZa.Lib.Tests
             a[14] = 255;        // (2, 2), in the region: saturated, left out of the fit; residual 255 - 65 = 190
             a[0] -= 30;         // outside the region, below its range
             a[5] += 400;        // outside the region, above its range
-            ff.GetBandDifference(new Rectangle(1, 1, 3, 2), ref a, ref b, ref delt, ref surf);
+            ff.GetBandDifference(new Rectangle(1, 1, 5, 3), ref a, ref b, ref delt, ref surf);     // reaches the right and bottom edges
             Assert.Equal(0, delt[8], 9);
             Assert.Equal(0, delt[22], 9);
             Assert.Equal(0.5 * (a[8] + b[8]), surf[8], 9);
@@ -253,7 +254,7 @@ namespace FenveZa.Lib.Tests
                 Color.FromArgb(210, 85, 120), Color.FromArgb(230, 95, 120), Color.FromArgb(200, 20, 190),
                 Color.FromArgb(60, 180, 60), Color.FromArgb(60, 180, 60)), 3);
             ff.DisplayColorVector(new PictureBox());
-            var rect = new Rectangle(1, 1, 5, 0);
+            var rect = new Rectangle(1, 1, 7, 2);      // reaches the right and bottom edges
             ff.GetVesselsImage(rect, ref ff.G, ref ff.R, ref ff.dGR, ref ff.sGR, true, 2);
             for (int x = 1; x <= 4; x++)
                 Assert.Equal(128, ff.dGR[x + 8], 9);
