@@ -25,11 +25,11 @@ namespace FenveZa.Lib
         public double[] sBG;
         public double[] sBR;
         public double[] sGR;
-        public TALVONIAVector3[] C;
-        public TALVONIAVector3[] Cy;
-        public TALVONIAVector3[] Cx;
-        public TALVONIAVector3[] Cv;
-        public TALVONIAVector3[] N;
+        public Vector3[] C;
+        public Vector3[] Cy;
+        public Vector3[] Cx;
+        public Vector3[] Cv;
+        public Vector3[] N;
         public int[] Hist = new int[256];
 
         public Rectangle Rect;
@@ -69,11 +69,11 @@ namespace FenveZa.Lib
             sBG = new double[Nxy];
             sBR = new double[Nxy];
             sGR = new double[Nxy];
-            C = new TALVONIAVector3[Nxy];
-            Cx = new TALVONIAVector3[Nxy];
-            Cy = new TALVONIAVector3[Nxy];
-            Cv = new TALVONIAVector3[Nxy];
-            N = new TALVONIAVector3[Nxy];
+            C = new Vector3[Nxy];
+            Cx = new Vector3[Nxy];
+            Cy = new Vector3[Nxy];
+            Cv = new Vector3[Nxy];
+            N = new Vector3[Nxy];
             for (int i = 0; i < Nxy; i++)
             {
                 R[i] = G[i] = B[i] = Y[i] = 0;
@@ -197,7 +197,7 @@ namespace FenveZa.Lib
 
             int i, j, k, l, q;
             double g, FFT_Sx, FFT_Sy, FFT_Sx2, FFT_Sy2, FFT_S;
-            TALVONIAVector3 v;
+            Vector3 v;
             for (j = m; j < Ny - m; j++)
             {
                 for (i = m; i < Nx - m; i++)
@@ -257,7 +257,7 @@ namespace FenveZa.Lib
         public void GetColorVector()
         {
             int i;
-            TALVONIAVector3 v;
+            Vector3 v;
             for (i = 0; i < Nxy; i++)
             {
                 v.X = R[i];
@@ -382,7 +382,7 @@ namespace FenveZa.Lib
         }
         public void CutByColorVector(Rectangle rect, double K, PictureBox PB)
         {
-            TALVONIAVector3 PVec;
+            Vector3 PVec;
             int i, v;
             int x1 = rect.X;
             int y1 = rect.Y;
@@ -472,7 +472,7 @@ namespace FenveZa.Lib
             for (int i = 0; i < Nxy; i++)
                 Y[i] = 0.299 * R[i] + 0.587 * G[i] + 0.114 * B[i];
         }
-        private TALVONIAVector3 VectorNormalize(TALVONIAVector3 v)
+        private Vector3 VectorNormalize(Vector3 v)
         {
             double Sqrt;
             Sqrt = v.X * v.X + v.Y * v.Y + v.Z * v.Z;
@@ -626,7 +626,7 @@ namespace FenveZa.Lib
                 }
             }
         }
-        public void CreateColorMap(ref TALVONIAVector3[] C, ref TALVONIAVector3[] Cv, ref PictureBox PB)
+        public void CreateColorMap(ref Vector3[] C, ref Vector3[] Cv, ref PictureBox PB)
         {
             Bmp = new Bitmap(520, 520, PixelFormat.Format32bppRgb);
             int x, y;

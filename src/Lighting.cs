@@ -5,12 +5,12 @@ namespace FenveZa.Lib
 {
     public class Lighting
     {
-        public TALVONIAVector3 Light;
-        public TALVONIAVector3 Camera;
-        public NTLRGB FaceColor;
-        public NTLRGB DiffuseColor;
+        public Vector3 Light;
+        public Vector3 Camera;
+        public RGB FaceColor;
+        public RGB DiffuseColor;
         public double Power;
-        public NTLRGB SpecularColor;
+        public RGB SpecularColor;
 
         public const double K1 = 0.002734375;
         public const double K2 = 0.65;
@@ -45,22 +45,22 @@ namespace FenveZa.Lib
         }
 
         public void PixelShader(int Width, int Height, int n,
-            ref TALVONIAVector3[] Normal,
+            ref Vector3[] Normal,
             ref double[] Depth,
             ref System.Drawing.Color[] LUT,
             ref Byte[] XRGB)
         {
-            TALVONIAVector3 Reflect, V;
-            NTLRGB Ia, Id, Is;
+            Vector3 Reflect, V;
+            RGB Ia, Id, Is;
             int k, i, j, I;
             double Factor;
             int m = (n - 1) / 2;
 
-            TALVONIAVector3 L = this.Light;
-            TALVONIAVector3 E = this.Camera;
-            NTLRGB Kc = this.FaceColor;
-            NTLRGB Kd = this.DiffuseColor;
-            NTLRGB Ks = this.SpecularColor;
+            Vector3 L = this.Light;
+            Vector3 E = this.Camera;
+            RGB Kc = this.FaceColor;
+            RGB Kd = this.DiffuseColor;
+            RGB Ks = this.SpecularColor;
             double p = this.Power;
 
             for (j = m; j < Height - m; j++)
@@ -114,7 +114,7 @@ namespace FenveZa.Lib
             }
         }
 
-        private TALVONIAVector3 VectorNormailze(TALVONIAVector3 v)
+        private Vector3 VectorNormailze(Vector3 v)
         {
             double g;
             g = v.X * v.X + v.Y * v.Y + v.Z * v.Z;
@@ -127,7 +127,7 @@ namespace FenveZa.Lib
             }
             return (v);
         }
-        private double GetVectorLength(TALVONIAVector3 a, TALVONIAVector3 b)
+        private double GetVectorLength(Vector3 a, Vector3 b)
         {
             double x, y, z;
             x = a.X - b.X;
@@ -135,9 +135,9 @@ namespace FenveZa.Lib
             z = a.Z - b.Z;
             return (Math.Sqrt(x * x + y * y + z * z));
         }
-        private TALVONIAVector3 GetNormalVector(TALVONIAVector3 a, TALVONIAVector3 b)
+        private Vector3 GetNormalVector(Vector3 a, Vector3 b)
         {
-            TALVONIAVector3 v;
+            Vector3 v;
             v.X = a.Y * b.Z - a.Z * b.Y;
             v.Y = a.Z * b.X - a.X * b.Z;
             v.Z = a.X * b.Y - a.Y * b.X;
@@ -152,9 +152,9 @@ namespace FenveZa.Lib
             }
             return (v);
         }
-        private TALVONIAVector3 GetNormalVector(TALVONIAVector3 a, TALVONIAVector3 b, TALVONIAVector3 c)
+        private Vector3 GetNormalVector(Vector3 a, Vector3 b, Vector3 c)
         {
-            TALVONIAVector3 p, q, v;
+            Vector3 p, q, v;
             q.X = b.X - a.X;
             q.Y = b.Y - a.Y;
             q.Z = b.Z - a.Z;

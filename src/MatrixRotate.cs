@@ -12,9 +12,9 @@ namespace FenveZa.Lib
             { 1 / Math.Sqrt(3), 1 / Math.Sqrt(3), 1 / Math.Sqrt(3) }
         };
 
-        public TALVONIAVector3 Rotate(TALVONIAVector3 v)
+        public Vector3 Rotate(Vector3 v)
         {
-            TALVONIAVector3 r;
+            Vector3 r;
             r.X = M[0, 0] * v.X + M[0, 1] * v.Y + M[0, 2] * v.Z;
             r.Y = M[1, 0] * v.X + M[1, 1] * v.Y + M[1, 2] * v.Z;
             r.Z = M[2, 0] * v.X + M[2, 1] * v.Y + M[2, 2] * v.Z;

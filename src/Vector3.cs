@@ -1,6 +1,6 @@
 namespace FenveZa.Lib
 {
-    public struct TALVONIAVector3
+    public struct Vector3
     {
         public double X;
         public double Y;

@@ -1,6 +1,6 @@
 namespace FenveZa.Lib
 {
-    public struct NTLRGB
+    public struct RGB
     {
         public double R;
         public double G;
