@@ -196,7 +196,7 @@ namespace FenveZa.Lib
         {
 
             int i, j, k, l, q;
-            double g, FFT_Sx, FFT_Sy, FFT_Sx2, FFT_Sy2, FFT_S;
+            double g, Sx, Sy, Sx2, Sy2, Sum;
             Vector3 v;
             for (j = m; j < Ny - m; j++)
             {
@@ -204,24 +204,24 @@ namespace FenveZa.Lib
                 {
                     k = i + Nx * j;
 
-                    FFT_Sx = FFT_Sy = FFT_Sx2 = FFT_Sy2 = FFT_S = 0;
+                    Sx = Sy = Sx2 = Sy2 = Sum = 0;
                     for (q = -m; q <= m; q++)
                     {
                         for (l = -m; l <= m; l++)
                         {
                             g = (double)S[k + l + Nx * q];
 
-                            FFT_Sx += (double)l * g;
-                            FFT_Sy += (double)q * g;
-                            FFT_Sx2 += (double)(l * l) * g;
-                            FFT_Sy2 += (double)(q * q) * g;
-                            FFT_S += g;
+                            Sx += (double)l * g;
+                            Sy += (double)q * g;
+                            Sx2 += (double)(l * l) * g;
+                            Sy2 += (double)(q * q) * g;
+                            Sum += g;
                         }
                     }
-                    Y[k] = B31 * FFT_Sx2 + B32 * FFT_Sy2 + B33 * FFT_S;
+                    Y[k] = B31 * Sx2 + B32 * Sy2 + B33 * Sum;
 
-                    v.X = -Bx * FFT_Sx;
-                    v.Y = -By * FFT_Sy;
+                    v.X = -Bx * Sx;
+                    v.Y = -By * Sy;
                     v.Z = 1;
                     N[k] = VectorNormalize(v);
                 }

@@ -22,12 +22,12 @@ namespace FenveZa.Lib
             this.Camera.Y = 0;
             this.Camera.Z = 1;
 
-            this.Camera = this.VectorNormailze(this.Camera);
+            this.Camera = this.VectorNormalize(this.Camera);
 
             this.Light.X = 1;
             this.Light.Y = -1;
             this.Light.Z = 1;
-            this.Light = this.VectorNormailze(this.Light);
+            this.Light = this.VectorNormalize(this.Light);
 
             this.FaceColor.R = 1;
             this.FaceColor.G = 0;
@@ -114,7 +114,7 @@ namespace FenveZa.Lib
             }
         }
 
-        private Vector3 VectorNormailze(Vector3 v)
+        private Vector3 VectorNormalize(Vector3 v)
         {
             double g;
             g = v.X * v.X + v.Y * v.Y + v.Z * v.Z;
