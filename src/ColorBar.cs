@@ -18,11 +18,9 @@ namespace FenveZa.Lib
 
         public System.Drawing.Bitmap Initialize(bool f)
         {
-            int i, j, wScale, hScale;
+            int i;
             fRev = f;
 
-            wScale = ScaleWidth;
-            hScale = ScaleHeight;
             LUT = new System.Drawing.Color[nColors];
             for (i = 0; i < LUT.Length; i++)
             {
@@ -42,24 +40,24 @@ namespace FenveZa.Lib
             GenerateColors(250, System.Drawing.Color.Violet, 275, System.Drawing.Color.LightGray);
             GenerateColors(275, System.Drawing.Color.LightGray, 300, System.Drawing.Color.Black);
             // Generate Scales
-            XRGB = new byte[ColorBar.nColors * 4 * hScale];
+            XRGB = new byte[ColorBar.nColors * 4 * ScaleHeight];
             int k;
             for (int x = 0; x < ColorBar.nColors; x++)
             {
                 byte r = LUT[x].R;
                 byte g = LUT[x].G;
                 byte b = LUT[x].B;
-                for (int y = 0; y < hScale; y++)
+                for (int y = 0; y < ScaleHeight; y++)
                 {
-                    k = 4 * (x + y * wScale);
+                    k = 4 * (x + y * ScaleWidth);
                     XRGB[k] = b;
                     XRGB[k + 1] = g;
                     XRGB[k + 2] = r;
                     XRGB[k + 3] = 0;
                 }
             }
-            Rect = new System.Drawing.Rectangle(0, 0, wScale, hScale);
-            Bmp = new System.Drawing.Bitmap(wScale, hScale, PixelFormat.Format32bppRgb);
+            Rect = new System.Drawing.Rectangle(0, 0, ScaleWidth, ScaleHeight);
+            Bmp = new System.Drawing.Bitmap(ScaleWidth, ScaleHeight, PixelFormat.Format32bppRgb);
             BD = Bmp.LockBits(Rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
             Marshal.Copy(XRGB, 0, BD.Scan0, XRGB.Length);
             Bmp.UnlockBits(BD);
@@ -73,15 +71,15 @@ namespace FenveZa.Lib
         {
             int i;
             float a, r, g, b, arate, rrate, grate, brate, fRate;
-            fRate = 1.0f / ((float)i2 - (float)i1);
-            a = (float)C1.A;
-            r = (float)C1.R;
-            g = (float)C1.G;
-            b = (float)C1.B;
-            arate = (float)(C2.A - a) * fRate;
-            rrate = (float)(C2.R - r) * fRate;
-            grate = (float)(C2.G - g) * fRate;
-            brate = (float)(C2.B - b) * fRate;
+            fRate = 1.0f / (i2 - i1);
+            a = C1.A;
+            r = C1.R;
+            g = C1.G;
+            b = C1.B;
+            arate = (C2.A - a) * fRate;
+            rrate = (C2.R - r) * fRate;
+            grate = (C2.G - g) * fRate;
+            brate = (C2.B - b) * fRate;
             for (i = i1; i <= i2; i++)
             {
                 LUT[i] = System.Drawing.Color.FromArgb((Int32)a, (Int32)r, (Int32)g, (Int32)b);

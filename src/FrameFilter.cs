@@ -110,7 +110,6 @@ namespace FenveZa.Lib
         {
             double Sx2, Sy2, Sx4, Sy4, Sx2y2, u2, v2, d;
             double d11, d12, d13, d21, d22, d23, d31, d32, d33;
-            double A31, A32, A33;
             int u, v;
 
             m = (nPixels - 1) / 2;
@@ -141,17 +140,13 @@ namespace FenveZa.Lib
             d23 = Sy2;
             d31 = Sx2;
             d32 = Sy2;
-            d33 = (double)(n * n);
+            d33 = n * n;
 
             d = 1 / (d11 * d22 * d33 + d21 * d32 * d13 + d31 * d12 * d23
                 - d11 * d32 * d23 - d31 * d22 * d13 - d21 * d12 * d33);
-            A31 = d * (d21 * d32 - d22 * d31);
-            A32 = d * (d12 * d31 - d11 * d32);
-            A33 = d * (d11 * d22 - d12 * d21);
-
-            B31 = A31;
-            B32 = A32;
-            B33 = A33;
+            B31 = d * (d21 * d32 - d22 * d31);
+            B32 = d * (d12 * d31 - d11 * d32);
+            B33 = d * (d11 * d22 - d12 * d21);
         }
         public void Dispose()
         {
@@ -180,16 +175,16 @@ namespace FenveZa.Lib
         {
             for (int i = 0; i < Nxy; i++)
             {
-                S[i] = (Double)XRGB[4 * i + Ofs];
+                S[i] = XRGB[4 * i + Ofs];
             }
         }
         public void CopyIntensity()
         {
             for (int i = 0; i < Nxy; i++)
             {
-                S[i] = 0.299 * (double)XRGB[4 * i + 2]
-                    + 0.587 * (double)XRGB[4 * i + 1]
-                    + 0.114 * (double)XRGB[4 * i + 0];
+                S[i] = 0.299 * XRGB[4 * i + 2]
+                    + 0.587 * XRGB[4 * i + 1]
+                    + 0.114 * XRGB[4 * i + 0];
             }
         }
         public void EstimateCenterValueWithNormalVectorByParaboloidFunction()
@@ -209,12 +204,12 @@ namespace FenveZa.Lib
                     {
                         for (l = -m; l <= m; l++)
                         {
-                            g = (double)S[k + l + Nx * q];
+                            g = S[k + l + Nx * q];
 
-                            Sx += (double)l * g;
-                            Sy += (double)q * g;
-                            Sx2 += (double)(l * l) * g;
-                            Sy2 += (double)(q * q) * g;
+                            Sx += l * g;
+                            Sy += q * g;
+                            Sx2 += l * l * g;
+                            Sy2 += q * q * g;
                             Sum += g;
                         }
                     }
@@ -242,7 +237,7 @@ namespace FenveZa.Lib
                     {
                         for (l = -m; l <= m; l++)
                         {
-                            g = (double)S[k + l + Nx * q];
+                            g = S[k + l + Nx * q];
 
                             Sx2 += (l * l) * g;
                             Sy2 += (q * q) * g;
@@ -493,7 +488,7 @@ namespace FenveZa.Lib
             int x2 = R.Width + x1;
             int y2 = R.Height + y1;
             long n;
-            double Sx2, Sx, Sxy, Sy, Bx, By, Gx, Gy, d, a, smax, smin, v;
+            double Sx2, Sx, Sxy, Sy, Gx, Gy, d, a, smax, smin, v;
             Sx2 = Sx = Sxy = Sy = n = 0;
             for (y = y1; y < y2; y++)
             {
@@ -512,8 +507,8 @@ namespace FenveZa.Lib
                     }
                 }
             }
-            d = 1 / ((double)n * Sx2 - Sx * Sx);
-            Gx = d * ((double)n * Sxy - Sx * Sy);
+            d = 1 / (n * Sx2 - Sx * Sx);
+            Gx = d * (n * Sxy - Sx * Sy);
             Gy = d * (-Sx * Sxy + Sx2 * Sy);
             for (y = 0; y < Ny; y++)
             {
@@ -522,7 +517,7 @@ namespace FenveZa.Lib
                     i = x + y * Nx;
                     v = DataA[i];
                     a = DataB[i];
-                    Delt[i] = (double)v - (Gx * (double)a + Gy);
+                    Delt[i] = v - (Gx * a + Gy);
                     Surf[i] = 0.5 * (DataA[i] + DataB[i] - Delt[i]);
                 }
             }
@@ -531,7 +526,7 @@ namespace FenveZa.Lib
             for (y = y1; y < y2; y++)
             {
                 for (x = x1; x < x2; x++)
-            {
+                {
                     i = x + y * Nx;
                     Sy = Delt[i];
                     if (smax < Sy) smax = Sy;
@@ -555,7 +550,7 @@ namespace FenveZa.Lib
             int x2 = R.Width + x1;
             int y2 = R.Height + y1;
             long n;
-            double Sx2, Sx, Sxy, Sy, Bx, By, Gx, Gy, d, a, smax, smin, v, X1, Y1;
+            double Sx2, Sx, Sxy, Sy, Gx, Gy, d, a, smax, smin, v, X1, Y1;
             Sx2 = Sx = Sxy = Sy = n = 0;
             for (y = y1; y < y2; y++)
             {
@@ -576,8 +571,8 @@ namespace FenveZa.Lib
                     }
                 }
             }
-            d = 1 / ((double)n * Sx2 - Sx * Sx);
-            Gx = d * ((double)n * Sxy - Sx * Sy);
+            d = 1 / (n * Sx2 - Sx * Sx);
+            Gx = d * (n * Sxy - Sx * Sy);
             Gy = d * (-Sx * Sxy + Sx2 * Sy);
             for (y = 0; y < Ny; y++)
             {
@@ -586,7 +581,7 @@ namespace FenveZa.Lib
                     i = x + y * Nx;
                     v = DataA[i];
                     a = DataB[i];
-                    Delt[i] = (double)v - (Gx * (double)a + Gy);
+                    Delt[i] = v - (Gx * a + Gy);
                     Surf[i] = 0.5 * (DataA[i] + DataB[i] - Delt[i]);
                 }
             }

@@ -96,8 +96,6 @@ namespace FenveZa.Lib
                     Is.G = Factor * Ks.G;
                     Is.B = Factor * Ks.B;
 
-                    k = 4 * (i + Width * j);
-
                     Factor = Ia.B + Id.B + Is.B;
                     if (Factor > 1) Factor = 1;
                     XRGB[k + 0] = (Byte)(Factor * 255);
