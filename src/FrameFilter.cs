@@ -208,8 +208,8 @@ namespace FenveZa.Lib
 
                             Sx += l * g;
                             Sy += q * g;
-                            Sx2 += l * l * g;
-                            Sy2 += q * q * g;
+                            Sx2 += (l * l) * g;
+                            Sy2 += (q * q) * g;
                             Sum += g;
                         }
                     }
